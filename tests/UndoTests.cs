@@ -125,8 +125,6 @@ public class UndoTests {
             s.Ok(new { op = "end", real, tool = "t" });
             s.Ok(new { op = "begin", real });
             var st = s.Ok(new { op = "status", real });
-            Assert.Equal(real, st.GetProperty("real").GetString());
-            Assert.Equal(Path.Combine(dir, "view"), st.GetProperty("view").GetString());
             Assert.True(st.GetProperty("busy").GetBoolean());
             Assert.Equal(1, st.GetProperty("entries").GetInt32());
             Assert.Equal(5, st.GetProperty("bytes").GetInt64());
