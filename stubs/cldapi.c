@@ -4,7 +4,6 @@
  * in this process; placeholders are the plain files; a dehydrated file keeps its length and its
  * data becomes zeros. It never calls the provider's callbacks: the OS hydrating a placeholder on
  * open is not stood in for. Strings arrive as UTF-16, as CharSet.Unicode marshals them. */
-#include <errno.h>
 #include <fcntl.h>
 #include <limits.h>
 #include <pthread.h>
