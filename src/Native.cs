@@ -74,9 +74,12 @@ internal static class Native
             if (h.IsInvalid) return null;
             var sb = new StringBuilder(2048);
             int n = GetFinalPathNameByHandleW(h, sb, 2048, 0);
-            // A zero return is a failure; a return of 2048 or more means the buffer was too small
-            // and the text is not a full path.
-            if (n <= 0) return null;
+            // A return of 2048 or more means the buffer was too small; it is then the size the
+            // path needs, terminator included, so the call is made again with that much room.
+            if (n >= 2048) { sb = new StringBuilder(n); n = GetFinalPathNameByHandleW(h, sb, sb.Capacity, 0); }
+            // A zero return is a failure, and so is a buffer still too small: the text is not a
+            // full path.
+            if (n <= 0 || n >= sb.Capacity) return null;
             string r = sb.ToString();
             // UNC results come back as \\?\UNC\server\share, so the eight-character prefix is
             // replaced by \\ to give \\server\share.

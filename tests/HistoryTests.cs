@@ -64,6 +64,13 @@ public class HistoryTests {
             Assert.Equal(System.Text.Json.JsonValueKind.Null, s.Ok(new { op = "end", real = link, tool = "t", only = new string[0] }).ValueKind);
             // b went into base/ through others; d is still pending.
             Assert.Equal("d:modified", Shadow.Changes(s.Ok(new { op = "end", real = link, tool = "t" })));
+            // The same through a link to a folder whose final path is longer than 2048 characters.
+            var deep = Path.Combine(real, string.Join("" + Path.DirectorySeparatorChar, Enumerable.Repeat(new string('d', 200), 11)));
+            Shadow.Put(deep, "e", "1");
+            File.CreateSymbolicLink(link + "2", deep);
+            s.Ok(new { op = "mount", real = link + "2", dir = dir + "2" });
+            Shadow.Put(deep, "e", "22");
+            Assert.Equal("e:modified", Shadow.Changes(s.Ok(new { op = "end", real = link + "2", tool = "t", only = new[] { Path.Combine(deep, "e") } })));
         }
     }
 
