@@ -78,7 +78,7 @@ internal static class Program {
     // GetFullPath, not TrimEnd alone: the request may send the folder with
     // forward slashes, and a mount stored under one spelling must answer to
     // every spelling of the same folder.
-    static string RealOf(Dictionary<string, object> r) { return Path.GetFullPath(S(r, "real") ?? "").TrimEnd('\\'); }
+    static string RealOf(Dictionary<string, object> r) { return Path.GetFullPath(S(r, "real") ?? "").TrimEnd('\\', '/'); }
 
     static Mount Need(Dictionary<string, object> r) {
         var real = RealOf(r);

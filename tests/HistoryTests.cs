@@ -25,7 +25,8 @@ public class HistoryTests {
         string dir;
         var real = Shadow.Folder(out dir, "a.txt", "one", Path.Combine("sub", "b.txt"), "two", "c.txt", "three");
         using (var s = new Shadow()) {
-            var view = s.Ok(new { op = "mount", real, dir }).GetProperty("view").GetString();
+            // Mounted with a trailing separator: later requests name the same folder without it.
+            var view = s.Ok(new { op = "mount", real = real + Path.DirectorySeparatorChar, dir }).GetProperty("view").GetString();
             Assert.Equal(Path.Combine(dir, "view"), view);
             Assert.True(s.Ok(new { op = "begin", real }).GetBoolean());
             Assert.True(File.Exists(Path.Combine(dir, "running")));
