@@ -155,14 +155,17 @@ internal class Mount {
 
     public object End(string tool, string label, string turn, HashSet<string> only, HashSet<string> others) {
         try {
-            if (others != null) foreach (var kv in Diff(others.Select(Rel))) Take(kv.Key, kv.Value, null);
+            if (others != null) foreach (var kv in Diff(others.Select(Rel)).OrderBy(kv => kv.Value != "deleted")) Take(kv.Key, kv.Value, null);
             var ch = Diff(only == null ? new[] { "" } : only.Select(Rel));
             if (ch.Count == 0) return null;
             var id = (entries.Count == 0 ? 1 : entries.Max(x => long.Parse((string)x["id"])) + 1).ToString();
             var sd = Path.Combine(store, id);
             var files = new List<object>();
+            // Deletions go first: where a folder became a file or a file a folder, base/ lets go of
+            // the old form before the new one comes in. The entry keeps the sorted order.
+            foreach (var kv in ch) if (kv.Value == "deleted") Take(kv.Key, kv.Value, sd);
             foreach (var kv in ch)
-                if (Take(kv.Key, kv.Value, sd)) files.Add(new Dictionary<string, object> { { "path", kv.Key }, { "change", kv.Value } });
+                if (kv.Value == "deleted" || Take(kv.Key, kv.Value, sd)) files.Add(new Dictionary<string, object> { { "path", kv.Key }, { "change", kv.Value } });
             if (files.Count == 0) return null;
             long t;
             lock (gate) t = ended;
@@ -246,6 +249,8 @@ internal class Mount {
                 File.Move(b, s);
             }
         }
+        // A folder that real replaced with this file holds only emptied folders by now.
+        if (data != null && Directory.Exists(b)) Directory.Delete(b, true);
         if (data != null) Write(b, data, t);
         return true;
     }

@@ -47,6 +47,10 @@ public class HistoryTests {
             var tl = s.Ok(new { op = "timeline", real, limit = 1 });
             Assert.Equal(new[] { "2" }, Shadow.Ids(tl));
             Assert.Equal("fix", s.Ok(new { op = "timeline", real }).EnumerateArray().First().GetProperty("label").GetString());
+            // A folder that became a file.
+            Directory.Delete(Path.Combine(real, "sub"), true);
+            Shadow.Put(real, "sub", "f");
+            Assert.Equal("sub:added " + Path.Combine("sub", "b.txt") + ":deleted " + Path.Combine("sub", "d.txt") + ":deleted", Shadow.Changes(s.Ok(new { op = "end", real, tool = "edit" })));
         }
     }
 
