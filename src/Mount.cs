@@ -17,7 +17,7 @@ internal class Mount {
     public static bool TestInPlace, TestTrace;
     public static int TestRegisterFail;
 
-    static readonly JavaScriptSerializer J = new JavaScriptSerializer { MaxJsonLength = 2147483647 };
+    static readonly JavaScriptSerializer J = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
     static readonly StringComparer cmp = StringComparer.OrdinalIgnoreCase;
     static readonly char sep = Path.DirectorySeparatorChar;
     static readonly DateTime eps = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);

@@ -33,7 +33,7 @@ internal class Counters {
 
 internal static class Program {
     static readonly object outLock = new object();
-    static readonly JavaScriptSerializer J = new JavaScriptSerializer { MaxJsonLength = 2147483647 };
+    static readonly JavaScriptSerializer J = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
     static readonly Dictionary<string, Mount> mounts = new Dictionary<string, Mount>(StringComparer.OrdinalIgnoreCase);
     static readonly Dictionary<string, Worker> workers = new Dictionary<string, Worker>(StringComparer.OrdinalIgnoreCase);
 
