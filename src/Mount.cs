@@ -20,7 +20,7 @@ internal class Mount {
     static readonly JavaScriptSerializer J = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
     static readonly StringComparer cmp = StringComparer.OrdinalIgnoreCase;
     static readonly char sep = Path.DirectorySeparatorChar;
-    static readonly DateTime eps = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+    static readonly DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
     public readonly string Real;
     public string View;
@@ -50,7 +50,7 @@ internal class Mount {
 
     public bool Busy { get { lock (gate) return running > 0; } }
 
-    static long Now() { return (long)(DateTime.UtcNow - eps).TotalMilliseconds; }
+    static long Now() { return (long)(DateTime.UtcNow - epoch).TotalMilliseconds; }
 
     public void Connect() {
         hadBase = Directory.Exists(baseDir);

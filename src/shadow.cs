@@ -276,7 +276,7 @@ internal static class Program {
                                 var arr = new List<object[]>();
                                 bool more = false;
                                 var d = new DirectoryInfo(dir);
-                                var eps = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                                var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                                 foreach (var fi in d.EnumerateFileSystemInfos()) {
                                     // The check comes before each add, so "more" is set only when
                                     // at least one item beyond max actually exists.
@@ -287,7 +287,7 @@ internal static class Program {
                                     // Each row holds name, kind, size and time. Reparse points are
                                     // marked "?" and get size 0, as do directories. The time is
                                     // milliseconds since the Unix epoch, in UTC.
-                                    arr.Add(new object[] { fi.Name, link ? "?" : (isDir ? "d" : "f"), (isDir || link) ? 0L : ((FileInfo)fi).Length, (fi.LastWriteTimeUtc - eps).TotalMilliseconds });
+                                    arr.Add(new object[] { fi.Name, link ? "?" : (isDir ? "d" : "f"), (isDir || link) ? 0L : ((FileInfo)fi).Length, (fi.LastWriteTimeUtc - epoch).TotalMilliseconds });
                                 }
                                 Reply(rid, true, new Dictionary<string, object> { { "entries", arr }, { "more", more } });
                             } catch (Exception e) { Reply(rid, false, e.Message); }
