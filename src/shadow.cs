@@ -267,7 +267,6 @@ internal static class Program {
                     case "list": {
                         var dir = S(req, "dir");
                         int max = (int)Convert.ToInt64(S(req, "max") ?? "10000");
-                        var rid = id;
                         // The listed folder can be a cloud drive too: each
                         // listing may block as long as it likes; the host's
                         // timeout is the whole contract.
@@ -289,8 +288,8 @@ internal static class Program {
                                     // milliseconds since the Unix epoch, in UTC.
                                     arr.Add(new object[] { fi.Name, link ? "?" : (isDir ? "d" : "f"), (isDir || link) ? 0L : ((FileInfo)fi).Length, (fi.LastWriteTimeUtc - epoch).TotalMilliseconds });
                                 }
-                                Reply(rid, true, new Dictionary<string, object> { { "entries", arr }, { "more", more } });
-                            } catch (Exception e) { Reply(rid, false, e.Message); }
+                                Reply(id, true, new Dictionary<string, object> { { "entries", arr }, { "more", more } });
+                            } catch (Exception e) { Reply(id, false, e.Message); }
                         });
                         break;
                     }
@@ -300,7 +299,6 @@ internal static class Program {
                         var maxBytes = Convert.ToInt64(S(req, "maxBytes") ?? "0");
                         // Off the op pipe: this reviews every connected
                         // folder and would otherwise wedge later ops behind it.
-                        var rid = id;
                         // The scan and the drops run on a pool thread. Each folder's part still
                         // runs on that folder's worker, one folder at a time.
                         Task.Run(delegate() { try {
@@ -310,12 +308,11 @@ internal static class Program {
                             // out of the listing.
                             var rows = new List<Tuple<Mount, string, long, long>>();
                             foreach (var m in all) {
-                                var mm = m;
-                                var part = OnFolderWait(mm, delegate() {
+                                var part = OnFolderWait(m, delegate() {
                                     var ms = new List<Tuple<Mount, string, long, long>>();
-                                    var xs = mm.EntryRows();
+                                    var xs = m.EntryRows();
                                     if (xs != null) foreach (var x in xs)
-                                        ms.Add(Tuple.Create(mm, x.Item1, x.Item2, x.Item3));
+                                        ms.Add(Tuple.Create(m, x.Item1, x.Item2, x.Item3));
                                     return ms;
                                 }, 60000);
                                 if (part != null) rows.AddRange(part);
@@ -341,13 +338,13 @@ internal static class Program {
                                     total -= x.Item4;
                                 }
                                 foreach (var kv in per) {
-                                    var mm = kv.Key;
+                                    var m = kv.Key;
                                     var ids = kv.Value;
                                     // Each folder drops its own entries on its own worker, so this
                                     // never races that folder's queued ops. A folder that times
                                     // out contributes nothing to the dropped count, and its
                                     // entries stay.
-                                    var r = OnFolderWait<object>(mm, delegate() { return mm.DropEntries(ids); }, 120000);
+                                    var r = OnFolderWait<object>(m, delegate() { return m.DropEntries(ids); }, 120000);
                                     if (r != null) dropped += (int)r;
                                 }
                             }
@@ -356,8 +353,8 @@ internal static class Program {
                             // The reported bytes are what the total would be after the chosen
                             // drops, not a fresh measurement, and folders counts the current
                             // mounts, including any that did not answer.
-                            Reply(rid, true, new Dictionary<string, object> { { "dropped", dropped }, { "bytes", total }, { "folders", folders } });
-                        } catch (Exception e) { Reply(rid, false, e.Message); } }); break;
+                            Reply(id, true, new Dictionary<string, object> { { "dropped", dropped }, { "bytes", total }, { "folders", folders } });
+                        } catch (Exception e) { Reply(id, false, e.Message); } }); break;
                     }
                     case "unmount": {
                         var real = RealOf(req);
