@@ -249,9 +249,11 @@ internal class Mount {
                 File.Move(b, s);
             }
         }
-        // A folder that real replaced with this file holds only emptied folders by now.
-        if (data != null && Directory.Exists(b)) Directory.Delete(b, true);
-        if (data != null) Write(b, data, t);
+        if (data != null) {
+            // A folder that real replaced with this file holds only emptied folders by now.
+            if (Directory.Exists(b)) Directory.Delete(b, true);
+            Write(b, data, t);
+        }
         return true;
     }
 
